@@ -1,0 +1,12 @@
+namespace Ixdalin.Omneo.FirmwareUploadTool.Upload
+{
+    /// <summary>
+    /// Status of a firmware upload.
+    /// </summary>
+    public enum FirmwareUploadStatus
+    {
+        Confirmed,
+        Failed,
+        Success
+    }
+}

@@ -1,0 +1,9 @@
+namespace Ixdalin.Omneo.DataTypes
+{
+    /// <summary>
+    /// A device's firmware component number.
+    /// </summary>
+    public enum OmneoComponent : ushort
+    {
+    }
+}
