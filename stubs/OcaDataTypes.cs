@@ -15,11 +15,6 @@ namespace Oca.Occ.DataTypes
         }
 
         public string Value { get; }
-
-        public override string ToString()
-        {
-            return Value;
-        }
     }
 
     /// <summary>
