@@ -431,14 +431,14 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Barista
             {
                 case UploadState.Idle:
                     NotifyUploadStatus(FirmwareUploadStatus.Confirmed);
-                    // The handler is added here on every run and is never removed in the code
-                    // shown.
+                    // The handler is added here on every run and removed in the Finished branch
+                    // below, or at Dispose.
                     OcaCommandHandlerController.Instance.ConnectionLost += OnOcaConnectionLost;
                     if(null != m_firmwareUploadManager)
                     {
                         m_registrationType = m_firmwareUploadManager.GetDeviceRegistrationType(HostOrIpAddress);
                         m_domainName = m_firmwareUploadManager.GetDeviceDomainName(HostOrIpAddress);
-                        // This subscription is released only in the Finished branch below.
+                        // This subscription is released in the Finished branch below, or at Dispose.
                         m_firmwareUploadManager.FailsafeDeviceDiscovered += OnFailsafeDeviceDiscovered;
                     }
                     m_uploadState = UploadState.Connecting;
@@ -475,6 +475,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Barista
                 case UploadState.Finished:
                     if(null != m_firmwareUploadManager )
                         m_firmwareUploadManager.FailsafeDeviceDiscovered -= OnFailsafeDeviceDiscovered;
+                    OcaCommandHandlerController.Instance.ConnectionLost -= OnOcaConnectionLost;
                     Finish();
                     bStillExecuting = false;
                     break;
@@ -500,6 +501,26 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Barista
                 // closed here only.
                 if(false == Disposed)
                 {
+                    // Before Finish, the TFTP server use, the session and the handlers that would
+                    // call into the disposed uploader are released here.
+                    if (m_bTftpServerInUse)
+                    {
+                        TftpServerHelper.RemoveData(m_imageFileName);
+                        TftpServerHelper.SessionFinished -= OnSessionFinished;
+                        TftpServerHelper.SessionProgress -= OnSessionProgress;
+                        TftpServerHelper.StopUsingServer();
+                    }
+                    if (OcaSessionID.Invalid != m_ocaSessionID)
+                    {
+                        OcaCommandHandlerController.Instance.Disconnect(m_ocaSessionID);
+                        m_ocaSessionID = OcaSessionID.Invalid;
+                    }
+                    OcaCommandHandlerController.Instance.ConnectionLost -= OnOcaConnectionLost;
+                    if (null != m_firmwareUploadManager)
+                    {
+                        m_firmwareUploadManager.FailsafeDeviceDiscovered -= OnFailsafeDeviceDiscovered;
+                    }
+
                     if (null != m_ocaDeviceManagerEventHandler)
                     {
                         m_ocaDeviceManagerEventHandler.Dispose();
@@ -601,13 +622,15 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Barista
                             OcfHostInterface.LogInfo("Device state failed rc={0} - {1}:{2}", status, HostOrIpAddress, Port);
                             bConnectOk = false;
                         }
-                        // The proxy is dropped if the state query fails, so the next retry creates
-                        // a new one. Note that the session itself is not disconnected here.
+                        // The proxy is dropped and the session closed if the state query fails, so
+                        // the next retry creates new ones.
                         if (!bConnectOk)
                         {
                             //Dispose of device manager proxy
                             m_ocaDeviceManagerProxy.Dispose();
                             m_ocaDeviceManagerProxy = null;
+                            OcaCommandHandlerController.Instance.Disconnect(m_ocaSessionID);
+                            m_ocaSessionID = OcaSessionID.Invalid;
                         }
                     }
                     else
@@ -747,9 +770,9 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Barista
             if (m_ocaSessionID == e.SessionID)
             {
                 m_ocaDeviceState = e.DeviceState;
-                // The shutdown signal is sent only while waiting for it. A Shutdown state seen in
-                // any other phase is only stored.
-                if ((UploadState.WaitForStateDisabled == m_uploadState) && m_ocaDeviceState.HasFlag(OcaDeviceState.Shutdown))
+                // The shutdown signal is sent while waiting for the end of the transfer or for the
+                // shutdown. A Shutdown state seen in any other phase is only stored.
+                if (((UploadState.WaitForStateDisabled == m_uploadState) || (UploadState.WaitingForAllDataSent == m_uploadState)) && m_ocaDeviceState.HasFlag(OcaDeviceState.Shutdown))
                 {
                     if (!m_deviceShuttingDown.Set())
                     {
@@ -1045,18 +1068,20 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Barista
                             // starts with the first one, matched without regard to case. Replace
                             // itself is case-sensitive, so a name whose prefix differs only in
                             // case is not changed by it. After a success the name is reassigned,
-                            // and the inner break leaves only the inner loop.
+                            // its session is taken as this step's attempt, and no pair is tried
+                            // after it.
                             List<string> devicePrfx = new List<string>() { "mxe_", "MXE-", "barista_" };
                             foreach (var currPrfx in devicePrfx)
                             {
                                 foreach (var newPrfx in devicePrfx)
                                 {
-                                    if (HostOrIpAddress.ToLower().StartsWith(currPrfx.ToLower()) && currPrfx != newPrfx)
+                                    if (OcaSessionID.Invalid == ocaSessionIDNewAttempt && HostOrIpAddress.ToLower().StartsWith(currPrfx.ToLower()) && currPrfx != newPrfx)
                                     {
                                         string newHstName = HostOrIpAddress.Replace(currPrfx, newPrfx);
                                         if (connectFailed(newHstName))
                                         {
                                             HostOrIpAddress = newHstName;
+                                            ocaSessionIDNewAttempt = m_ocaSessionID;
                                             break;
                                         }
 
@@ -1065,9 +1090,8 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Barista
                             }
                         }
 
-                        // This tests only the first connect attempt. A session opened by the
-                        // hostname fallback above is kept in m_ocaSessionID, but this branch is
-                        // skipped for it on this step.
+                        // This tests the first connect attempt, or the session that the hostname
+                        // fallback above opened.
                         if (OcaSessionID.Invalid != ocaSessionIDNewAttempt)
                         {
                             OcfHostInterface.LogInfo("Connected to {0}:{1} after reset (session = {2})", HostOrIpAddress, Port, m_ocaSessionID);
@@ -1155,6 +1179,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Barista
                 TftpServerHelper.SessionFinished -= OnSessionFinished;
                 TftpServerHelper.SessionProgress -= OnSessionProgress;
                 TftpServerHelper.StopUsingServer();
+                m_bTftpServerInUse = false;
             }
 
             //Dispose of device manager proxy

@@ -183,7 +183,9 @@ namespace Ixdalin.Omneo.Helpers.Tftp
             {
                 if (m_files.TryGetValue(fileName, out data) && (m_sessionSockets.Count < m_maximumNumberHandlers))
                 {
+                    // Set here, under the lock: once Teardown has closed the socket, it has no Client.
                     socket = new UdpClient(new IPEndPoint(m_localAddress, 0));
+                    socket.Client.ReceiveTimeout = RETRY_TIME_OUT;
                     m_sessionSockets.Add(socket);
                 }
             }
@@ -219,7 +221,6 @@ namespace Ixdalin.Omneo.Helpers.Tftp
             OnSessionProgress(client, fileName, 0.0);
             try
             {
-                socket.Client.ReceiveTimeout = RETRY_TIME_OUT;
                 byte[] packet = DataPacket(data, block);
                 socket.Send(packet, packet.Length, client);
                 while (true)

@@ -6,6 +6,7 @@ using System.Threading;
 using Ixdalin.Omneo.FirmwareUploadTool.Upload;
 using Ixdalin.Omneo.FirmwareUploadTool.Upload.Barista;
 using Ixdalin.Omneo.HostInterface.Interfaces;
+using Oca.Ocf;
 using Stubs;
 
 namespace Tests
@@ -73,10 +74,27 @@ namespace Tests
         }
 
         /// <summary>
+        /// Takes the device offline.
+        /// </summary>
+        /// <returns>The number of sessions that were still open on it.</returns>
+        public static int StopAndCountOpenSessions(StandInDevice device)
+        {
+            // The device's sessions are lost on this thread, while it goes offline.
+            Thread thread = Thread.CurrentThread;
+            int openSessions = 0;
+            EventHandler<ConnectionLostEventArgs> count = (sender, e) => openSessions += (thread == Thread.CurrentThread) ? 1 : 0;
+            OcaCommandHandlerController.Instance.ConnectionLost += count;
+            device.Stop();
+            OcaCommandHandlerController.Instance.ConnectionLost -= count;
+            return openSessions;
+        }
+
+        /// <summary>
         /// Uploads data to the host until the uploader is done.
         /// </summary>
+        /// <param name="stepPause">Pause between two steps, in milliseconds.</param>
         /// <returns>The statuses it reported, its last progress and its host name at the end.</returns>
-        public (List<FirmwareUploadStatus> Statuses, double LastProgress, string HostName) Upload(string hostName, byte[] data, Action<ProgressEventArgs> onProgress = null)
+        public (List<FirmwareUploadStatus> Statuses, double LastProgress, string HostName) Upload(string hostName, byte[] data, Action<BaristaFirmwareUploader, ProgressEventArgs> onProgress = null, int stepPause = 100)
         {
             List<FirmwareUploadStatus> statuses = new List<FirmwareUploadStatus>();
             double lastProgress = -1.0;
@@ -93,12 +111,12 @@ namespace Tests
                     lastProgress = e.Progress;
                     if (null != onProgress)
                     {
-                        onProgress(e);
+                        onProgress(uploader, e);
                     }
                 };
                 while (uploader.ExecuteUploadStep())
                 {
-                    Thread.Sleep(100);
+                    Thread.Sleep(stepPause);
                 }
                 return (statuses, lastProgress, uploader.HostOrIpAddress);
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 
 using Ixdalin.Omneo.FirmwareUploadTool.Upload;
@@ -53,6 +54,33 @@ namespace Tests
 
             Assert.Equal(SUCCEEDED, upload.Statuses);
             Assert.Equal(hostNameAfterReset, upload.HostName);
+            Assert.Equal(0, TestHost.StopAndCountOpenSessions(device));
+        }
+
+        [Fact]
+        public void ShutdownBeforeTheStepThatSeesTheTransferEndIsTaken()
+        {
+            // With 2 s between steps, the device's shutdown, 3 s after the pull, comes after the
+            // step that subscribes and before the one that sees the transfer complete.
+            StandInDevice device = TestHost.StartDevice("mxe_");
+
+            var upload = new TestHost().Upload(device.HostName, Image(1000), stepPause: 2000);
+
+            Assert.Equal(SUCCEEDED, upload.Statuses);
+        }
+
+        [Fact]
+        public void UploaderDisposedMidTransferReleasesWhatItHeld()
+        {
+            StandInDevice device = TestHost.StartDevice("mxe_");
+            TestHost host = new TestHost();
+
+            Assert.Throws<ObjectDisposedException>(() => host.Upload(device.HostName, Image(512 * 200), (uploader, e) => uploader.Dispose()));
+            Thread.Sleep(1000);
+
+            Assert.Null(device.Image);
+            host.RaiseFailsafe(device.HostName);
+            Assert.Equal(0, TestHost.StopAndCountOpenSessions(device));
         }
 
         [Fact]
@@ -61,7 +89,7 @@ namespace Tests
             StandInDevice device = TestHost.StartDevice("mxe_");
             TestHost host = new TestHost();
 
-            var upload = host.Upload(device.HostName, Image(1000), e => host.RaiseFailsafe(device.HostName));
+            var upload = host.Upload(device.HostName, Image(1000), (uploader, e) => host.RaiseFailsafe(device.HostName));
 
             Assert.Equal(FAILED, upload.Statuses);
         }
