@@ -1040,7 +1040,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Barista
                             // returns false at once for an empty name. It can change Port and
                             // overwrites m_ocaSessionID and connectParameters, which the outer
                             // code has captured.
-                            Func<string, bool> connectFailed = delegate (string newHostName)
+                            Func<string, bool> tryConnect = delegate (string newHostName)
                             {
                                 if (newHostName.Length == 0) return false;
                                 ushort newPort = m_firmwareUploadManager.GetDevicePort(newHostName);
@@ -1078,7 +1078,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Barista
                                     if (OcaSessionID.Invalid == ocaSessionIDNewAttempt && HostOrIpAddress.ToLower().StartsWith(currPrfx.ToLower()) && currPrfx != newPrfx)
                                     {
                                         string newHstName = HostOrIpAddress.Replace(currPrfx, newPrfx);
-                                        if (connectFailed(newHstName))
+                                        if (tryConnect(newHstName))
                                         {
                                             HostOrIpAddress = newHstName;
                                             ocaSessionIDNewAttempt = m_ocaSessionID;
