@@ -567,7 +567,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Barista
             //Check if there is an image to upload
             if ((null == m_data) || (0 == m_data.Length))
             {
-                OcfHostInterface.LogWarning("No data to be sent to {0}:{1} for component {2}", HostOrIpAddress, Port, (OmneoComponent)(ushort)((int)ComponentType));
+                OcfHostInterface.LogWarning("No data to be sent to {0}:{1} for component {2}", HostOrIpAddress, Port, (OmneoComponent)ComponentType);
                 bConnectOk = false;
             }
 
@@ -692,7 +692,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Barista
                 }
                 else
                 {
-                    OcfHostInterface.LogError("Uploading could not be started for {0} on {1}:{2}. TFTP server not available.", (OmneoComponent)(ushort)((int)ComponentType), HostOrIpAddress, Port);
+                    OcfHostInterface.LogError("Uploading could not be started for {0} on {1}:{2}. TFTP server not available.", (OmneoComponent)ComponentType, HostOrIpAddress, Port);
                 }
 
                 //Register the file with the server
@@ -711,7 +711,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Barista
                     m_ocaFirmwareManagerProxy = new OcaFirmwareManagerProxy(m_ocaSessionID);
 
                     //Start firmware transfer
-                    OcfHostInterface.LogInfo("Starting {0} upload to {1}:{2}", (OmneoComponent)(ushort)((int)ComponentType), HostOrIpAddress, Port);
+                    OcfHostInterface.LogInfo("Starting {0} upload to {1}:{2}", (OmneoComponent)ComponentType, HostOrIpAddress, Port);
 
                     OcaUint16 port = (OcaUint16)TftpServerHelper.ServerEndPoint.Port;
                     OcaString address = new OcaString(TftpServerHelper.ServerEndPoint.Address.ToString());
@@ -724,17 +724,17 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Barista
                     if (status == OcaStatus.OK)
                     {
                         // Begin PCU
-                        status = m_ocaFirmwareManagerProxy.BeginPassiveComponentUpdate((OcaComponent)((int)(ushort)((int)ComponentType)), destAddress, name);
+                        status = m_ocaFirmwareManagerProxy.BeginPassiveComponentUpdate((OcaComponent)ComponentType, destAddress, name);
                     }
                     else
                     {
                         bStarted = false;
-                        OcfHostInterface.LogError("Uploading could not be started for {0} on {1}:{2}. FirmwareManager locked by other controller", (OmneoComponent)(ushort)((int)ComponentType), HostOrIpAddress, Port, status);
+                        OcfHostInterface.LogError("Uploading could not be started for {0} on {1}:{2}. FirmwareManager locked by other controller", (OmneoComponent)ComponentType, HostOrIpAddress, Port, status);
                     }
                     if (status != OcaStatus.OK)
                     {
                         bStarted = false;
-                        OcfHostInterface.LogError("Uploading could not be started for {0} on {1}:{2}. Start request return code {3}", (OmneoComponent)(ushort)((int)ComponentType), HostOrIpAddress, Port, status);
+                        OcfHostInterface.LogError("Uploading could not be started for {0} on {1}:{2}. Start request return code {3}", (OmneoComponent)ComponentType, HostOrIpAddress, Port, status);
                     }
                 }
 
@@ -823,12 +823,12 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Barista
                     m_ocaEvent = new OcaEvent(m_ocaDeviceManagerProxy.TargetONo, OcaRootEventHandler.PropertyChangedEventID);
                     
                     // Subscribe to event from device manager to monitor reboot
-                    OcaStatus status = m_ocaSubscriptionManagerProxy.AddSubscription(m_ocaEvent, m_method, new OcaBlob(new OcaUint8[0]), OcaNotificationDeliveryMode.RELIABLE, new Ocp1NetworkAddress(new OcaString(""), (OcaUint16)(ushort)(0)));
+                    OcaStatus status = m_ocaSubscriptionManagerProxy.AddSubscription(m_ocaEvent, m_method, new OcaBlob(new OcaUint8[0]), OcaNotificationDeliveryMode.RELIABLE, new Ocp1NetworkAddress(new OcaString(""), (OcaUint16)0));
 
                     // Change state
                     m_uploadState = UploadState.WaitingForAllDataSent;
 
-                    OcfHostInterface.LogInfo("Tftp session in progress {0} on {1}:{2}", (OmneoComponent)(ushort)((int)ComponentType), HostOrIpAddress, Port);
+                    OcfHostInterface.LogInfo("Tftp session in progress {0} on {1}:{2}", (OmneoComponent)ComponentType, HostOrIpAddress, Port);
                 }
                 else
                 {
@@ -841,7 +841,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Barista
             {
                 m_bFailed = true;
                 m_uploadState = UploadState.Finished;
-                OcfHostInterface.LogError("Device not in updating state to upload {0} on {1}:{2}, state is {3} for session {4}", (OmneoComponent)(ushort)((int)ComponentType), HostOrIpAddress, Port, m_ocaDeviceState, m_ocaSessionID);
+                OcfHostInterface.LogError("Device not in updating state to upload {0} on {1}:{2}, state is {3} for session {4}", (OmneoComponent)ComponentType, HostOrIpAddress, Port, m_ocaDeviceState, m_ocaSessionID);
             }
         }
 
@@ -865,7 +865,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Barista
                     if (TftpFinishedEventArgs.TftpFinishedState.DataCompleted== m_dataTransferFinishedState)
                     {
                         //Wait for all data is sent to the device
-                        OcfHostInterface.LogInfo("Sending data finished to upload {0} on {1}:{2}", (OmneoComponent)(ushort)((int)ComponentType), HostOrIpAddress, Port);
+                        OcfHostInterface.LogInfo("Sending data finished to upload {0} on {1}:{2}", (OmneoComponent)ComponentType, HostOrIpAddress, Port);
                         
                         // Change state to waiting for device disable
                         m_uploadState = UploadState.WaitForStateDisabled;
@@ -875,7 +875,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Barista
                         //Device upload failed
                         m_bFailed = true;
                         m_uploadState = UploadState.Finished;
-                        OcfHostInterface.LogError("Sending data finished to upload {0} on {1}:{2} with error code {3}", (OmneoComponent)(ushort)((int)ComponentType), HostOrIpAddress, Port, m_dataTransferFinishedState);
+                        OcfHostInterface.LogError("Sending data finished to upload {0} on {1}:{2} with error code {3}", (OmneoComponent)ComponentType, HostOrIpAddress, Port, m_dataTransferFinishedState);
                     }
                 }
             }
@@ -884,7 +884,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Barista
                 //Device upload failed
                 m_bFailed = true;
                 m_uploadState = UploadState.Finished;
-                OcfHostInterface.LogError("Data not sent in time to upload {0} on {1}:{2}", (OmneoComponent)(ushort)((int)ComponentType), HostOrIpAddress, Port);
+                OcfHostInterface.LogError("Data not sent in time to upload {0} on {1}:{2}", (OmneoComponent)ComponentType, HostOrIpAddress, Port);
             }
         }
 
@@ -920,7 +920,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Barista
                 //Device upload failed
                 m_bFailed = true;
                 m_uploadState = UploadState.Finished;
-                OcfHostInterface.LogError("Timeout waiting for Device Shutdown for {0} on {1}:{2}", (OmneoComponent)(ushort)((int)ComponentType), HostOrIpAddress, Port);
+                OcfHostInterface.LogError("Timeout waiting for Device Shutdown for {0} on {1}:{2}", (OmneoComponent)ComponentType, HostOrIpAddress, Port);
             }
         }
 
@@ -1153,7 +1153,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Barista
             {
                 m_bFailed = true;
                 m_uploadState = UploadState.Finished;
-                OcfHostInterface.LogError("Could not reconnect after upload {0} during WaitForResetFinished on {1}:{2}", (OmneoComponent)(ushort)((int)ComponentType), HostOrIpAddress, Port);
+                OcfHostInterface.LogError("Could not reconnect after upload {0} during WaitForResetFinished on {1}:{2}", (OmneoComponent)ComponentType, HostOrIpAddress, Port);
                 m_resetsAfterUpdate = 0;
             }
         }
@@ -1163,7 +1163,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Barista
         /// </summary>
         private void Finish()
         {
-            OcfHostInterface.LogInfo("Finish uploading {0} on {1}:{2}.", (OmneoComponent)(ushort)((int)ComponentType), HostOrIpAddress, Port);
+            OcfHostInterface.LogInfo("Finish uploading {0} on {1}:{2}.", (OmneoComponent)ComponentType, HostOrIpAddress, Port);
 
             //Unregistrate uploaded file
             if (null != m_imageFileName)
@@ -1288,12 +1288,11 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Barista
                 NotifyUploadProgress(ProgressCalculator.CalculateProgress(0.0, DATA_TRANSPORT_PROGRESS_PART, e.Progress, 100.0));
 
                 // Duplicated DataInternal=100 valus is a very ugly hack to act like the DataCompleted where that does not happen.
-                double dlpercent = e.Progress;
                 // A progress of exactly 100 is treated as a finished transfer, because the
                 // completion event is not always raised. The finished event can therefore arrive
                 // twice. It is an AutoResetEvent, so a second Set only leaves it signalled until
                 // the next WaitOne.
-                if (100 == dlpercent)
+                if (100 == e.Progress)
                 {
                     OcfHostInterface.LogInfo("File transfer 100% {0}", m_imageFileName);
                     OnSessionFinished(sender, new TftpFinishedEventArgs(e.Host, e.Port, e.FileName, TftpFinishedEventArgs.TftpFinishedState.DataCompleted));
