@@ -233,7 +233,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Barista
 
                 // Uploads are paced by polling ExecuteUploadStep, with the device doing the work,
                 // so many can run at once.
-                return 100;
+                return TftpServerHelper.MAXIMUM_NUMBER_HANDLERS;
             }
         }
 
@@ -681,7 +681,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Barista
                 bool bStarted;
 
                 //Create TFTP file server
-                bStarted = TftpServerHelper.StartUsingServer(m_localIPAddress, 5);
+                bStarted = TftpServerHelper.StartUsingServer(m_localIPAddress, PROGRESS_INTERVAL_PERCENTAGE);
 
                 //Set event handlers
                 if (bStarted)
